@@ -472,7 +472,7 @@ internal sealed class Colony
             }
             // Alarm decays from full to zero in about 0.66 seconds.
             alarm[w] = MathF.Max(0f, alarm[w] - Dt * 1.52f);
-            var head = Start[h], body = Start[h + 4] - center; body.y = 0;
+            V head = Start[h], body = Start[h + 4] - center; body.y = 0;
             float phase = Phase[w], pace = tempo[w], time = clock * pace;
             var current = Flow[w]; float pressure = Flow.Pulse(w);
 

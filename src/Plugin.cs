@@ -246,6 +246,6 @@ namespace PriveTec
         /// Flushing before unpatching writes learned samples even when the plugin object is
         /// destroyed.
         /// </summary>
-        private void OnDestroy() { Flush(); patches?.UnpatchSelf(); }
+        private void OnDestroy() { Flush(); patches?.UnpatchAll(patches.Id); }
     }
 }
