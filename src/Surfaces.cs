@@ -86,7 +86,7 @@ namespace PriveTec
             int x = Math.Max(X - Reach, Math.Min(X + Reach, (int)MathF.Round(p.x / Spacing)));
             int z = Math.Max(Z - Reach, Math.Min(Z + Reach, (int)MathF.Round(p.z / Spacing)));
             int c = Index(x, z);
-            return p.y >= Upper[c] - 0.12f ? Upper[c] : Heights[c];
+            return p.y >= Upper[c] - 0.12f ? MathF.Max(Upper[c], Heights[c]) : Heights[c];
         }
 
         /// <summary>
