@@ -50,7 +50,7 @@ public static class Host
         visuals.transform.SetParent(rig.transform, false);
         visuals.AddComponent<Animator>();
         visuals.AddComponent<MeshRenderer>();
-        visuals.AddComponent<AudioSource>().outputAudioMixerGroup = new UnityEngine.Audio.AudioMixerGroup { name = "Enemy" };
+        visuals.AddComponent<AudioSource>();
         var anim = visuals.AddComponent<EnemyAnimalAnim>();
         health.onHurt.AddPersistentListener(anim, "OnHurt");
         health.onDeath.AddPersistentListener(rig.GetComponent<EnemyParent>(), "OnDeath");

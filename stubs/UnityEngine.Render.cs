@@ -162,6 +162,7 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => persistent.Count;
         public Object GetPersistentTarget(int index) => persistent[index].Target;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => persistent[index].State = state;
+        public UnityEventCallState GetPersistentListenerState(int index) => persistent[index].State;
         /// <summary>What the inspector wires: a listener saved with the object.</summary>
         public void AddPersistentListener(Object target, string method) => persistent.Add(new Call { Target = target, Method = method, State = UnityEventCallState.RuntimeOnly });
         internal UnityEventBase Copy(Func<Object, Object> map)

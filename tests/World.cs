@@ -11,7 +11,7 @@ using Xunit;
 
 sealed class World : IDisposable
 {
-    internal readonly string Folder = Directory.CreateTempSubdirectory("worms").FullName;
+    internal readonly string Folder;
     readonly StringWriter log = new StringWriter();
     readonly TextWriter console = Console.Out;
     internal PlayerAvatar Player;
@@ -19,8 +19,9 @@ sealed class World : IDisposable
     internal Plugin Plugin => Plugin.Instance;
 
     /// <summary>Without start, only the folder and the log: the caller starts the plug-in.</summary>
-    internal World(bool start = true)
+    internal World(bool start = true, string folder = null)
     {
+        Folder = folder ?? Directory.CreateTempSubdirectory("worms").FullName;
         Console.SetOut(log);
         if (!start) return;
         Host.LoadPlugin(Folder);
