@@ -122,7 +122,6 @@ namespace BepInEx.Configuration
         readonly string path;
         readonly Dictionary<string, string> stored = new Dictionary<string, string>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        public string ConfigFilePath => path;
         public ConfigFile(string configPath, bool saveOnInit)
         {
             path = configPath;

@@ -20,7 +20,6 @@ namespace UnityEngine
         public static Vector3 operator *(float s, Vector3 a) => a * s;
         public static Vector3 operator /(Vector3 a, float s) => new Vector3(a.x / s, a.y / s, a.z / s);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector3 ProjectOnPlane(Vector3 v, Vector3 normal) { float s = normal.sqrMagnitude; return s < 1e-12f ? v : v - normal * (Dot(v, normal) / s); }
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";

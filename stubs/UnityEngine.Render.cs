@@ -29,7 +29,6 @@ namespace UnityEngine
             if (indices.Any(i => i < 0 || i >= vertexCount)) throw new ArgumentException("Index out of the vertex buffer.");
             this.indices = (int[])indices.Clone();
         }
-        public int[] GetIndices(int submesh) => (int[])indices.Clone();
         /// <summary>Copies raw, so the element size must match the declared layout.</summary>
         public void SetVertexBufferData<T>(T[] data, int dataStart, int meshBufferStart, int count, int stream = 0, MeshUpdateFlags flags = MeshUpdateFlags.Default) where T : struct
         {
@@ -73,9 +72,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => values[name] = value;
         public void SetTexture(string name, Texture value) => values[name] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out var v) ? (Color)v : default(Color);
-        public float GetFloat(string name) => values.TryGetValue(name, out var v) ? (float)v : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => values.TryGetValue("_MainTex", out var v) ? (Texture)v : null; set => SetTexture("_MainTex", value); }
     }
@@ -97,7 +94,6 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Pixel count differs from the texture size.");
             pixels = (Color32[])colors.Clone();
         }
-        public Color32[] GetPixels32() => isReadable ? (Color32[])pixels.Clone() : throw new InvalidOperationException("Texture is not readable.");
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }
 
@@ -111,7 +107,6 @@ namespace UnityEngine
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
         public bool SetData(float[] values, int offsetSamples) { Array.Copy(values, 0, data, offsetSamples * channels, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
-        public bool GetData(float[] values, int offsetSamples) { Array.Copy(data, offsetSamples * channels, values, 0, Math.Min(values.Length, data.Length - offsetSamples * channels)); return true; }
     }
 
     public enum AudioRolloffMode { Logarithmic, Linear }

@@ -125,7 +125,7 @@ namespace UnityEngine
         public static float time, deltaTime, unscaledTime, timeScale = 1f;
     }
 
-    public enum KeyCode { None, Space = 32, F7 = 288 }
+    public enum KeyCode { None, F7 = 288 }
 
     public static class Input
     {

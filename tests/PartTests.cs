@@ -9,6 +9,17 @@ public class PartTests
     static AlranixN.Observation Sidestep(double lateral) => new AlranixN.Observation(lateral, 0.2, 2, lateral / 2);
 
     [Fact]
+    public void VectorUnitLimitAndCross()
+    {
+        Assert.Equal(0f, new V(1e-7f, 0, 0).Unit.Sq);
+        Assert.Equal(1f, new V(3, 0, 4).Unit.Sq, 5);
+        Assert.Equal(4f, new V(3, 0, 4).Limit(2f).Sq, 4);
+        Assert.Equal(2f, new V(0, 2, 0).Limit(5f).y);
+        var z = V.Cross(new V(1, 0, 0), V.Up);
+        Assert.Equal((0f, 0f, 1f), (z.x, z.y, z.z));
+    }
+
+    [Fact]
     public void SurfacesFloorProjectWallAndBank()
     {
         var g = new Surfaces();
