@@ -19,7 +19,9 @@ namespace REPOLib.Objects.Sdk
 {
     public sealed class EnemyContent : ScriptableObject
     {
+#pragma warning disable CS0649 // set by reflection, as the plug-in does
         private EnemySetup _setup;
+#pragma warning restore CS0649
         public EnemySetup Setup => _setup;
         public List<GameObject> SpawnObjects = new List<GameObject>();
     }

@@ -193,7 +193,7 @@ namespace UnityEngine
             GameObject Copy(GameObject source, Transform to)
             {
                 var go = new GameObject(source.name) { layer = source.layer };
-                go.SetActiveQuietly(source.activeSelf);
+                if (!source.activeSelf) go.SetActive(false);
                 go.transform.SetParent(to, false);
                 go.transform.localPosition = source.transform.localPosition; go.transform.forward = source.transform.forward;
                 map[source] = go; map[source.transform] = go.transform;
@@ -233,6 +233,5 @@ namespace UnityEngine
             if (from is Behaviour b) ((Behaviour)to).enabled = b.enabled;
             if (from is Renderer r) ((Renderer)to).enabled = r.enabled;
         }
-        static void SetActiveQuietly(this GameObject go, bool value) { if (!value) go.SetActive(false); }
     }
 }
