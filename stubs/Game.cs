@@ -13,7 +13,7 @@ public sealed class EnemyDirector : MonoBehaviour
 {
     public static EnemyDirector instance;
     public List<EnemySetup> enemiesDifficulty1 = new List<EnemySetup>(), enemiesDifficulty2 = new List<EnemySetup>(), enemiesDifficulty3 = new List<EnemySetup>();
-    private void Awake() { instance = this; }
+    private void Awake() { instance = this; REPOLib.Modules.Enemies.Refill(this); }
 }
 
 public sealed class EnemySetup : ScriptableObject

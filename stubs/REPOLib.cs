@@ -1,5 +1,5 @@
 // Stand-in for REPOLib (the modding library cannot be had here): enemy registration into the
-// director's tier lists and spawning of a registered enemy.
+// director's tier lists, refilled into each later director as it wakes, and spawning of a registered enemy.
 using System.Collections.Generic;
 using System.Linq;
 using REPOLib.Objects;
@@ -40,9 +40,15 @@ namespace REPOLib.Modules
             if (setup == null || registered.Contains(setup) || content.SpawnObjects.Count == 0) return;
             setup.spawnObjects = content.SpawnObjects.Select(o => new PrefabRef(o)).ToList();
             registered.Add(setup);
-            var director = EnemyDirector.instance;
-            if (!director) return;
-            var difficulty = content.SpawnObjects[0].GetComponent<EnemyParent>().difficulty;
+            if (EnemyDirector.instance) AddTo(EnemyDirector.instance, setup);
+        }
+
+        // Called from each EnemyDirector.Awake; the first director's setups are registered after it.
+        internal static void Refill(EnemyDirector director) { foreach (var setup in registered) AddTo(director, setup); }
+
+        static void AddTo(EnemyDirector director, EnemySetup setup)
+        {
+            var difficulty = setup.spawnObjects[0].Prefab.GetComponent<EnemyParent>().difficulty;
             (difficulty == EnemyParent.Difficulty.Difficulty1 ? director.enemiesDifficulty1 :
              difficulty == EnemyParent.Difficulty.Difficulty2 ? director.enemiesDifficulty2 : director.enemiesDifficulty3).Add(setup);
         }

@@ -25,6 +25,13 @@ public class PluginTests
         Assert.Contains("Registered Enemies/Enemy - WORMS", world.Log);
         var setup = Enemies.RegisteredEnemies.Last();
         Assert.Contains(setup, EnemyDirector.instance.enemiesDifficulty2);
+        // The next level's director gets the registered enemy too, once.
+        Host.Run(Host.Frame);
+        new GameObject("Later level").AddComponent<EnemyDirector>();
+        Host.Run(Host.Frame);
+        Assert.Equal(2, Regex.Matches(world.Log, "WORMS is in the tier 2 enemy pool.").Count);
+        Assert.DoesNotContain("WORMS missing from enemy pool.", world.Log);
+        Assert.Single(EnemyDirector.instance.enemiesDifficulty2, setup);
         var rig = setup.spawnObjects.Single().Prefab;
         Assert.Equal("WORMS", rig.GetComponent<EnemyParent>().enemyName);
         var enemy = rig.GetComponentInChildren<Enemy>(true);
