@@ -840,7 +840,7 @@ internal sealed class Colony
 
     /// <summary>
     /// XOR of scaled cell coordinates, masked to 13 bits; different cells can share a bucket, which
-    /// is harmless because Separate checks real distances.
+    /// is harmless because Separate checks real distances and walks each bucket once.
     /// </summary>
     static int Hash(int x, int y, int z) => (x * 73856093 ^ y * 19349663 ^ z * 83492791) & 8191;
 
@@ -864,7 +864,10 @@ internal sealed class Colony
             float radius = Radius[i / Links];
             for (int sector = 0; sector < 8; sector++)
             {
-                int cell = Hash(ox + (sector & 1), oy + ((sector >> 1) & 1), oz + (sector >> 2));
+                int cell = Hash(ox + (sector & 1), oy + ((sector >> 1) & 1), oz + (sector >> 2)), earlier = 0;
+                // A bucket that two cells of the stencil share is walked once.
+                while (earlier < sector && Hash(ox + (earlier & 1), oy + ((earlier >> 1) & 1), oz + (earlier >> 2)) != cell) earlier++;
+                if (earlier < sector) continue;
                 // At most 22 chain entries per cell are examined, so neighbours past that are
                 // skipped in this pass.
                 int a = heads[cell], visited = 22;

@@ -65,9 +65,10 @@ namespace PriveTec{
     // Caps the neighbours counted per worm at 12, or 6 when reduced, to bound the cost in dense
     // clumps.
     V pressure=default,attract=default,align=default;float weight=0;int budget=reduced?6:12;
-    // Skips the worm itself and any neighbour beyond 0.8 units. It also skips coincident points,
-    // whose offset has no usable direction.
-    for(int d=0;d<8&&budget>0;++d){int a=cells[Key(bx+(d&1),by+((d>>1)&1),bz+(d>>2))];while(a!=0){int b=a-1;a=next[b];if(b==n)continue;var q=positions[b*10]-p;float s=q.Sq;if(s<.64f&&s>=1e-6f){
+    // Walks each bucket once, even where two cells of the block share it. Skips the worm itself and
+    // any neighbour beyond 0.8 units. It also skips coincident points, whose offset has no usable
+    // direction.
+    for(int d=0;d<8&&budget>0;++d){int k=Key(bx+(d&1),by+((d>>1)&1),bz+(d>>2)),e=0;while(e<d&&Key(bx+(e&1),by+((e>>1)&1),bz+(e>>2))!=k)++e;if(e<d)continue;int a=cells[k];while(a!=0){int b=a-1;a=next[b];if(b==n)continue;var q=positions[b*10]-p;float s=q.Sq;if(s<.64f&&s>=1e-6f){
       // w falls from 1 at zero distance to 0 at 0.8 units. Within 0.34 units a repulsion grows as
       // s shrinks; the .008 keeps it finite, at most q*14.45.
       float w=1-s*1.5625f;if(s<.1156f)pressure-=q*((.1156f-s)/(.008f+s));

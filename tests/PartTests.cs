@@ -94,6 +94,10 @@ public class PartTests
         Assert.NotEqual(0f, flow.Pulse(0));
         flow.Reset();
         Assert.Equal(0f, flow.Pulse(0));
+        // The block around these two holds cells (-9,-2,0) and (-8,-1,0), which share a bucket.
+        points[0] = new V(-12.9f, -1.7f, 1f); points[10] = new V(-13f, -1.7f, 1f); points[20] = new V(5, 5, 5);
+        flow.Sample(points, heading, 0, false, new bool[3]);
+        Assert.Equal(2, flow.Interactions);
     }
 
     [Fact]
