@@ -9,9 +9,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Photon.Pun;
 using REPOLib.Modules;
-using REPOLib.Objects;
 using REPOLib.Objects.Sdk;
 using System.Linq;
 using UnityEngine;

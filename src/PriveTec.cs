@@ -8,27 +8,9 @@
  * and rebuilds the skin mesh.
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
-using System.Threading;
 using System.Diagnostics;
-using System.Linq;
-using System.Net.Sockets;
-using System.Runtime.Versioning;
-using System.Security;
-using System.Security.Permissions;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
-using REPOLib.Modules;
 using UnityEngine;
-using UnityEngine.Audio;
-using UnityEngine.AI;
-using UnityEngine.Events;
 using UnityEngine.Rendering;
 
 namespace PriveTec{
