@@ -142,10 +142,10 @@ namespace PriveTec{
  internal sealed class Mantle:MonoBehaviour {
   Colony colony;Skin skin;Mesh mesh;MeshRenderer display;Material hide;Texture2D skinMap;AudioSource rustle;AudioClip bed;float accumulator,nextDraw,gainScale;bool paused;
   /// <summary>
-  /// 529 = 23x23, the square Survey scans with radius 11. tagsX and tagsZ record which cell last
+  /// One slot per cell of the 23x23 square Survey scans with radius 11. tagsX and tagsZ record which cell last
   /// filled each slot, so a slot that now stands for a different cell is probed again.
   /// </summary>
-  int mask,scan,frames,probes;long elapsed,longest;float reportAt;readonly int[]tagsX=new int[529],tagsZ=new int[529];readonly bool[]valid=new bool[529];
+  int mask,scan,frames,probes;long elapsed,longest;float reportAt;readonly int[]tagsX=new int[Surfaces.Size*Surfaces.Size],tagsZ=new int[Surfaces.Size*Surfaces.Size];readonly bool[]valid=new bool[Surfaces.Size*Surfaces.Size];
   Vector3 lastPosition;bool sleeping;
   bool emission;float flash;
   internal bool Regrouping=>!sleeping&&colony.Regrouping;
@@ -162,10 +162,10 @@ namespace PriveTec{
    var f=gameObject.AddComponent<MeshFilter>();f.sharedMesh=mesh;display=gameObject.AddComponent<MeshRenderer>();display.shadowCastingMode=ShadowCastingMode.Off;
    var shader=Shader.Find("Standard")??Shader.Find("Legacy Shaders/Diffuse")??Shader.Find("Unlit/Texture");if(!shader)throw new InvalidOperationException("No compatible surface shader found.");
    hide=new Material(shader){name="WORMS cuticle"};
-   skinMap=new Texture2D(256,64,TextureFormat.RGBA32,true){wrapMode=TextureWrapMode.Clamp};
+   skinMap=new Texture2D(Skin.Atlas,64,TextureFormat.RGBA32,true){wrapMode=TextureWrapMode.Clamp};
    var pixels=new Color32[16384];
    // Samples Pigment at pixel centres, so u and v stay strictly inside (0,1).
-   for(int y=0;y<64;++y)for(int x=0;x<256;++x){var p=Skin.Pigment((x+.5f)/256,(y+.5f)/64);pixels[y*256+x]=new Color(p.x,p.y,p.z,1);}
+   for(int y=0;y<64;++y)for(int x=0;x<Skin.Atlas;++x){var p=Skin.Pigment((x+.5f)/Skin.Atlas,(y+.5f)/64);pixels[y*Skin.Atlas+x]=new Color(p.x,p.y,p.z,1);}
    // Builds mipmaps, then drops the CPU-side copy, making the texture no longer readable.
    skinMap.SetPixels32(pixels);skinMap.Apply(true,true);hide.mainTexture=skinMap;
    if(hide.HasProperty("_Glossiness"))hide.SetFloat("_Glossiness",.76f);
@@ -185,7 +185,7 @@ namespace PriveTec{
    // fully advanced at alpha 1.
    lastPosition=transform.position;Survey(lastPosition,true);sleeping=false;colony.Reset(ToV(lastPosition));UpdateMesh(1);
   }
-  static AudioClip Sound(){var samples=SwarmSound.Create();var clip=AudioClip.Create("WORMS slither",samples.Length,1,22050,false);clip.SetData(samples,0);return clip;}
+  static AudioClip Sound(){var samples=SwarmSound.Create();var clip=AudioClip.Create("WORMS slither",samples.Length,1,SwarmSound.Rate,false);clip.SetData(samples,0);return clip;}
   internal void Animate(Mood state,Vector3 direction,byte casualties,float pulse){
    colony.Loss=casualties;
    // Updates while pulse or the previous flash is positive, so one call with pulse 0 returns the
@@ -203,7 +203,7 @@ namespace PriveTec{
    reportAt=now+15;elapsed=longest=0;frames=probes=0;
   }
   void Survey(Vector3 center,bool first){
-   var g=colony.World;g.Origin=ToV(center);g.X=Mathf.RoundToInt(center.x/.27f);g.Z=Mathf.RoundToInt(center.z/.27f);
+   var g=colony.World;g.Origin=ToV(center);g.X=Mathf.RoundToInt(center.x/Surfaces.Spacing);g.Z=Mathf.RoundToInt(center.z/Surfaces.Spacing);
    // Casts 32 horizontal wall rays from 0.32 above the centre. An entry keeps distance 5, no
    // normal and an infinite top when nothing qualifies.
    for(int i=0;i<32;++i){
@@ -226,14 +226,14 @@ namespace PriveTec{
     }
    }
    SurveyBanks(center,g);
-   const int radius=11;
+   const int radius=Surfaces.Reach;
    for(int z=g.Z-radius;z<=g.Z+radius;++z)for(int x=g.X-radius;x<=g.X+radius;++x){
     int c=Surfaces.Index(x,z);
     // Reprobes a cell when this is the first survey, when the slot is new or reassigned, on its
     // turn in the 30-step rotation, or when its stored height is .92 or more from the centre. The
     // negated test also catches NaN.
     if(first||!valid[c]||tagsX[c]!=x||tagsZ[c]!=z||c%30==scan||!(Mathf.Abs(g.Heights[c]-center.y)<.92f)){
-     var origin=new Vector3(x*.27f,center.y+1.4f,z*.27f);++probes;
+     var origin=new Vector3(x*Surfaces.Spacing,center.y+1.4f,z*Surfaces.Spacing);++probes;
      float floor=center.y;
      g.Upper[c]=float.NegativeInfinity;
      if(Physics.Raycast(origin,Vector3.down,out var hit,2.3f,mask,QueryTriggerInteraction.Ignore)&&hit.normal.y>.4f){

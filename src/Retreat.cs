@@ -8,8 +8,8 @@ namespace PriveTec
     internal sealed class Retreat
     {
         const int Capacity = 8;
-        readonly V[] points = new V[8];
-        readonly float[] scores = new float[8];
+        readonly V[] points = new V[Capacity];
+        readonly float[] scores = new float[Capacity];
         int count;
         internal bool Pending { get; private set; }
         internal float Until { get; private set; }

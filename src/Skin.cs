@@ -175,7 +175,7 @@ namespace PriveTec
             float n1 = 0, n2 = 0, n3 = 0, wind = 0, slow = 0, p1 = 0, p2 = 0;
             for (int i = 0; i < source.Length; i++)
             {
-                float t = i / 22050f;
+                float t = i / (float)Rate;
                 float noise = (float)random.NextDouble() * 2 - 1;
                 float churn = 0.5f + 0.23f * Mathf.Sin(3.4f * t) + 0.16f * Mathf.Sin(7.2f * t + 0.7f) + 0.11f * Mathf.Sin(11.7f * t);
                 // Three cascaded one-pole low-pass filters shape the white noise, while wind and
@@ -183,7 +183,7 @@ namespace PriveTec
                 n1 += (noise - n1) * 0.31f; n2 += (n1 - n2) * 0.058f; n3 += (n2 - n3) * 0.024f;
                 wind += (noise - wind) * 0.0013f; slow += 0.001f * (wind - slow);
                 float centre = 105f + 97f * churn + 45f * Mathf.Sin(t * 4.7f);
-                float w = Mathf.PI * 2 * centre / 22050f;
+                float w = Mathf.PI * 2 * centre / Rate;
                 // A two-state resonator driven by n2 rings at a centre frequency wandering around
                 // 105 + 97·churn Hz.
                 p1 += w * (n2 - p2 - 0.32f * p1); p2 += w * p1;
