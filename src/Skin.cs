@@ -117,22 +117,21 @@ namespace PriveTec
                     normalFrame = normalFrame.Unit;
                     if (ring == 0) frames[worm] = normalFrame;
                     V binormal = V.Cross(tangent, normalFrame);
-                    float a;
+                    float scale;
                     switch (ring)
                     {
-                        case 0: a = 0f; break;
-                        case 1: a = 0.46f; break;
-                        case 2: a = 0.71f; break;
-                        case 3: a = 0.83f; break;
-                        case 4: a = 1.14f; break;
-                        case 5: a = 1f; break;
-                        case 7: a = 1.13f; break;
-                        case 12: a = 0.81f; break;
-                        case 13: a = 0.53f; break;
-                        case 14: a = 0f; break;
-                        default: a = 0.94f; break;
+                        case 0: scale = 0f; break;
+                        case 1: scale = 0.46f; break;
+                        case 2: scale = 0.71f; break;
+                        case 3: scale = 0.83f; break;
+                        case 4: scale = 1.14f; break;
+                        case 5: scale = 1f; break;
+                        case 7: scale = 1.13f; break;
+                        case 12: scale = 0.81f; break;
+                        case 13: scale = 0.53f; break;
+                        case 14: scale = 0f; break;
+                        default: scale = 0.94f; break;
                     }
-                    float scale = a;
                     // For gape 0 to 1, rings 0–3 widen from 0.59 to 1.15 times their profile and
                     // ring 4 from 0.95 to 1.15; body rings swell 17% per unit of compression.
                     if (ring < 5) scale *= ring < 4 ? 0.59f + 0.56f * gape : 0.95f + 0.2f * gape;
@@ -189,9 +188,8 @@ namespace PriveTec
                 p1 += w * (n2 - p2 - 0.32f * p1); p2 += w * p1;
                 float formant = (p2 - n3) * 0.47f + (n2 - n3) * 0.34f;
                 float tissue = (n1 - n2) * (0.046f + 0.072f * churn);
-                float swell = (0.56f + 0.55f * churn + Mathf.Min(0.45f, Mathf.Abs(slow) * 17f));
-                float value = (formant + tissue) * swell;
-                source[i] = value;
+                float swell = 0.56f + 0.55f * churn + Mathf.Min(0.45f, Mathf.Abs(slow) * 17f);
+                source[i] = (formant + tissue) * swell;
             }
             float[] loop = new float[duration];
             System.Array.Copy(source, gap, loop, 0, duration);
