@@ -203,9 +203,9 @@ internal sealed class Colony
         if (wanted <= Dead) return;
         // The sid works in a direction. Order casualties by their ring across it, then the live
         // volume bridges into the hole and reforms around the survivors.
-        V direction = center + front * 0.37f;
+        V killPoint = center + front * 0.37f;
         float best = float.MaxValue;
-        for (int w = 0; w < Count; w++) { float d = (Start[w * Links] - direction).Sq; if (!killed[w] && d < best) best = d; }
+        for (int w = 0; w < Count; w++) { float d = (Start[w * Links] - killPoint).Sq; if (!killed[w] && d < best) best = d; }
         // Band and distances are squared lengths. The first band takes the nearest live head plus
         // 0.035.
         float band = best + 0.035f;
@@ -216,7 +216,7 @@ internal sealed class Colony
             for (int w = 0; w < Count && Dead < wanted; w++)
             {
                 if (killed[w]) continue;
-                float d = (Start[w * Links] - direction).Sq;
+                float d = (Start[w * Links] - killPoint).Sq;
                 // Heads outside the band set the next band, which widens to that nearest remaining
                 // distance plus 0.075. Since wanted never exceeds Count, live worms remain while
                 // the loop runs.
@@ -227,7 +227,7 @@ internal sealed class Colony
         }
         for (int w = 0; w < Count; w++) if (!killed[w])
         {
-            var offset = Start[w * Links] - direction;
+            var offset = Start[w * Links] - killPoint;
             // Weight falls with distance from the kill point: at 0.5 units it is 0.89, giving a
             // 3.4 shove, and past about 2.03 units it is zero.
             float weight = Sat(1.18f - 0.58f * MathF.Sqrt(offset.Sq));
@@ -519,14 +519,14 @@ internal sealed class Colony
             float nod = 0.31f * MathF.Sin(clock * 3.1f - delay * 0.17f);
             float phasePull = Sat(0.58f + 0.48f * MathF.Sin(clock * 1.83f - delay * 0.14f) + 0.19f * pressure);
             if (!rush) swim *= 0.79f + 1.02f * phasePull;
-            var source2 = off.Limit(2.85f) + forwardTrail * (0.24f + 0.82f * (1f - anchorCycle)) +
+            var trailTarget = off.Limit(2.85f) + forwardTrail * (0.24f + 0.82f * (1f - anchorCycle)) +
                           trailLateral * (swim * (0.46f + 0.23f * fast) + nod);
             var local = lateral * (swim * 1.02f) +
                         forward * (rush ? 1.95f * (0.58f - anchorCycle) : 0.73f * fast - 0.18f);
             // Rush: take a direct line relative to the player's own heading. Solving a separate
             // U-turn heading independently sends each worm its own way based on its phase, and the
             // colony splits when the route changes. Sharing one heading per mood keeps it together.
-            var worldSeek = rush ? local : source2 * streaming + local * (1f - streaming);
+            var worldSeek = rush ? local : trailTarget * streaming + local * (1f - streaming);
             // Measured from the middle point (index 4) relative to the player, both horizontal.
             var follow = worldSeek - body;
             if (follow.Sq > 2.2f * 2.2f) together++;
@@ -571,11 +571,11 @@ internal sealed class Colony
             bool upward = overhead - center.y < 1.35f;
             // Every fourth worm never climbs, and worms with index divisible by three also skip
             // the ahead probe.
-            bool combined = w % 4 == 0;
+            bool neverClimbs = w % 4 == 0;
             // Check for the nearest surface ahead instead of pairing with one remembered start.
             // Cooldown and rotation make top entry an intermittent approach rather than a mode.
             bool meets = false;
-            if (!combined && !scatter && !rush && cooldown[w] <= 0f && w % 3 != 0 && overhead > head.y - 0.015f)
+            if (!neverClimbs && !scatter && !rush && cooldown[w] <= 0f && w % 3 != 0 && overhead > head.y - 0.015f)
             {
                 var probe = trailLateral * (swim < 0 ? -1 : 1) + forwardTrail * 0.43f;
                 if (World.Seek(head, probe, out var hit, out _) && standingHeight < 0.8f)
@@ -584,7 +584,7 @@ internal sealed class Colony
                     seek -= hit * 2.6f;
                 }
             }
-            if (!combined && !scatter && head.y < overhead && wallSignedDistance < 0.24f &&
+            if (!neverClimbs && !scatter && head.y < overhead && wallSignedDistance < 0.24f &&
                 cooldown[w] <= 0f && standingHeight < 0.85f)
             {
                 // A wall target is first returned without the slower escape refusal. This gives
@@ -711,7 +711,7 @@ internal sealed class Colony
                 // The local wall keeps each capsule at its distance. Only a prolonged near field
                 // is resolved from above rather than pushing across to a neighbouring interval.
                 float lifting = -9.81f - restVelocity.y * 4.6f;
-                if (!combined && !scatter) lifting += strokeBias * (2.4f + 4.1f * climbCycle);
+                if (!neverClimbs && !scatter) lifting += strokeBias * (2.4f + 4.1f * climbCycle);
                 if (onWall)
                 {
                     float distance = wallSignedDistance + V.Dot(p - head, wallNormal);
@@ -724,10 +724,10 @@ internal sealed class Colony
                     // face. Resolve only near the slab plane, otherwise a high ceiling re-levitates.
                     if (distance < 0.26f && p.y < overhead + 0.025f)
                     {
-                        float metres = (climbRate * strokeBias + (head.y - p.y) * 4f - restVelocity.y) * 12f;
+                        float liftTarget = (climbRate * strokeBias + (head.y - p.y) * 4f - restVelocity.y) * 12f;
                         // Near the face, vertical acceleration blends toward a target that follows
                         // the climb rate and the head's height.
-                        lifting += (metres - lifting) * clamp;
+                        lifting += (liftTarget - lifting) * clamp;
                     }
                 }
                 else if (clearance > 0.36f)

@@ -56,7 +56,7 @@ namespace PriveTec{
       float w=1-s*1.5625f;if(s<.1156f)pressure-=q*((.1156f-s)/(.008f+s));
       // Neighbours heading the same way count more. With unit headings the factor runs from .24
       // for opposite headings to 1 for equal ones.
-      float weight_=w*(.62f+.38f*V.Dot(heading[n],heading[b]));align+=heading[b]*weight_;attract+=q*weight_;weight+=weight_;++Interactions;
+      float neighbourWeight=w*(.62f+.38f*V.Dot(heading[n],heading[b]));align+=heading[b]*neighbourWeight;attract+=q*neighbourWeight;weight+=neighbourWeight;++Interactions;
       // Breaks only the bucket walk; the outer loop then stops through its budget>0 test.
       if(--budget==0)break;
      }}}
@@ -140,7 +140,7 @@ namespace PriveTec{
  }
 
  internal sealed class Mantle:MonoBehaviour {
-  Colony colony;Skin skin;Mesh mesh;MeshRenderer display;Material hide;Texture2D skinMap;AudioSource rustle;AudioClip bed;float accumulator,nextDraw,gainScale;bool paused;
+  Colony colony;Skin skin;Mesh mesh;MeshRenderer display;Material cuticle;Texture2D skinMap;AudioSource rustle;AudioClip bed;float accumulator,nextDraw,gainScale;bool paused;
   /// <summary>
   /// One slot per cell of the 23x23 square Survey scans with radius 11. tagsX and tagsZ record which cell last
   /// filled each slot, so a slot that now stands for a different cell is probed again.
@@ -161,17 +161,17 @@ namespace PriveTec{
    mesh.SetIndices(skin.Indices,MeshTopology.Triangles,0,false);mesh.bounds=new Bounds(Vector3.up*2,new Vector3(11f,8f,11f));
    var f=gameObject.AddComponent<MeshFilter>();f.sharedMesh=mesh;display=gameObject.AddComponent<MeshRenderer>();display.shadowCastingMode=ShadowCastingMode.Off;
    var shader=Shader.Find("Standard")??Shader.Find("Legacy Shaders/Diffuse")??Shader.Find("Unlit/Texture");if(!shader)throw new InvalidOperationException("No compatible surface shader found.");
-   hide=new Material(shader){name="WORMS cuticle"};
+   cuticle=new Material(shader){name="WORMS cuticle"};
    skinMap=new Texture2D(Skin.Atlas,64,TextureFormat.RGBA32,true){wrapMode=TextureWrapMode.Clamp};
    var pixels=new Color32[16384];
    // Samples Pigment at pixel centres, so u and v stay strictly inside (0,1).
    for(int y=0;y<64;++y)for(int x=0;x<Skin.Atlas;++x){var p=Skin.Pigment((x+.5f)/Skin.Atlas,(y+.5f)/64);pixels[y*Skin.Atlas+x]=new Color(p.x,p.y,p.z,1);}
    // Builds mipmaps, then drops the CPU-side copy, making the texture no longer readable.
-   skinMap.SetPixels32(pixels);skinMap.Apply(true,true);hide.mainTexture=skinMap;
-   if(hide.HasProperty("_Glossiness"))hide.SetFloat("_Glossiness",.76f);
-   emission=hide.HasProperty("_EmissionMap")&&hide.HasProperty("_EmissionColor");
-   if(emission){hide.EnableKeyword("_EMISSION");hide.SetTexture("_EmissionMap",skinMap);}
-   display.sharedMaterial=hide;
+   skinMap.SetPixels32(pixels);skinMap.Apply(true,true);cuticle.mainTexture=skinMap;
+   if(cuticle.HasProperty("_Glossiness"))cuticle.SetFloat("_Glossiness",.76f);
+   emission=cuticle.HasProperty("_EmissionMap")&&cuticle.HasProperty("_EmissionColor");
+   if(emission){cuticle.EnableKeyword("_EMISSION");cuticle.SetTexture("_EmissionMap",skinMap);}
+   display.sharedMaterial=cuticle;
    if(gain>0){
     rustle=gameObject.AddComponent<AudioSource>();rustle.playOnAwake=false;rustle.loop=true;rustle.spatialBlend=1;
     rustle.dopplerLevel=0;rustle.rolloffMode=AudioRolloffMode.Linear;rustle.minDistance=1.6f;rustle.maxDistance=13;gainScale=gain;rustle.volume=0;
@@ -190,7 +190,7 @@ namespace PriveTec{
    colony.Loss=casualties;
    // Updates while pulse or the previous flash is positive, so one call with pulse 0 returns the
    // colour to white and stops further writes.
-   if(pulse>0||flash>0){flash=pulse;if(hide.HasProperty("_Color"))hide.color=Color.white+new Color(2.6f,1.7f,.9f,0)*flash;}
+   if(pulse>0||flash>0){flash=pulse;if(cuticle.HasProperty("_Color"))cuticle.color=Color.white+new Color(2.6f,1.7f,.9f,0)*flash;}
    if(!Plugin.Instance.Monitor.Value){Draw(state,direction);return;}
    var start=Stopwatch.GetTimestamp();Draw(state,direction);long step=Stopwatch.GetTimestamp()-start;
    // Paused or sleeping frames are left out of the figures. A reportAt of 0 means the 15-second
@@ -318,7 +318,7 @@ namespace PriveTec{
     for(int i=1;i<=steps;++i){colony.Step(ToV(Vector3.Lerp(lastPosition,point,i/(float)steps)),ToV(direction),state);accumulator-=tick;}
     lastPosition=point;
    }
-   if(emission)hide.SetColor("_EmissionColor",new Color(.088f,.028f,.02f)+new Color(.72f,.09f,.032f)*colony.Tension+new Color(5.8f,2.7f,1.3f)*flash);
+   if(emission)cuticle.SetColor("_EmissionColor",new Color(.088f,.028f,.02f)+new Color(.72f,.09f,.032f)*colony.Tension+new Color(5.8f,2.7f,1.3f)*flash);
    // The leftover fraction of a tick lets the skin interpolate between simulation states.
    UpdateMesh(accumulator/tick);
   }
@@ -330,6 +330,6 @@ namespace PriveTec{
   /// Setting sleeping forces a full survey and reset on the next draw after re-enabling.
   /// </summary>
   void OnEnable(){reportAt=0;elapsed=longest=0;frames=probes=0;paused=false;if(rustle){rustle.volume=0;rustle.Play();}sleeping=true;}
-  void OnDestroy(){if(rustle)rustle.Stop();if(mesh)Destroy(mesh);if(hide)Destroy(hide);if(skinMap)Destroy(skinMap);if(bed)Destroy(bed);}
+  void OnDestroy(){if(rustle)rustle.Stop();if(mesh)Destroy(mesh);if(cuticle)Destroy(cuticle);if(skinMap)Destroy(skinMap);if(bed)Destroy(bed);}
  }
 }
