@@ -142,8 +142,9 @@ namespace PriveTec{
  internal sealed class Mantle:MonoBehaviour {
   Colony colony;Skin skin;Mesh mesh;MeshRenderer display;Material cuticle;Texture2D skinMap;AudioSource rustle;AudioClip bed;float accumulator,nextDraw,gainScale;bool paused;
   /// <summary>
-  /// One slot per cell of the 23x23 square Survey scans with radius 11. tagsX and tagsZ record which cell last
-  /// filled each slot, so a slot that now stands for a different cell is probed again.
+  /// One slot per cell of the 23x23 square Survey scans with radius 11. tagsX and tagsZ record
+  /// which cell last filled each slot, so a slot that now stands for a different cell is probed
+  /// again.
   /// </summary>
   int mask,scan,frames,probes;long elapsed,longest;float reportAt;readonly int[]tagsX=new int[Surfaces.Size*Surfaces.Size],tagsZ=new int[Surfaces.Size*Surfaces.Size];readonly bool[]valid=new bool[Surfaces.Size*Surfaces.Size];
   Vector3 lastPosition;bool sleeping;
